@@ -151,7 +151,7 @@ namespace SimHubRevBurner
                     if (relay >= 0) Write(RevBurnerProtocol.CmdSetRelay, (ushort)relay);
                     if (ppm >= 0 && ppm != lastSentPpm)
                     {
-                        Write(RevBurnerProtocol.CmdSetRpmPpm, (ushort)ppm);
+                        Write(RevBurnerProtocol.CmdSetRpmPpm, RevBurnerProtocol.PpmToTimer(ppm));
                         lastSentPpm = ppm;
                     }
                 }
@@ -172,7 +172,7 @@ namespace SimHubRevBurner
         private void Write(byte command, ushort value)
         {
             var report = new byte[reportLength];
-            // Report ID 0, then the command, then the value little-endian: 1000 goes out as E8 03.
+            // Report ID 0, then the command, then the value little-endian: 43035 goes out as 1B A8.
             report[0] = 0x00;
             report[1] = command;
             report[2] = (byte)(value & 0xFF);

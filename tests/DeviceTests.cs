@@ -75,6 +75,31 @@ namespace SimHubRevBurner.Tests
             Assert.False(unit.RelayOn);
         }
 
+        [Fact]
+        public void GameRpmReachesTheNeedleAsItsTimerValue()
+        {
+            // The curve as the plug-in builds it from the default settings.
+            var settings = RevBurnerSettings.CreateDefault();
+            var ppm = new RevBurnerCurve(settings).PpmForRpm(1800);
+            Assert.Equal(Math.Round((settings.Points[4].Ppm + settings.Points[5].Ppm) / 2.0), ppm);
+
+            var unit = new RevBurnerStandIn("/dev/hidraw0", 3);
+            var device = Connect(unit);
+            device.QueuePpm(ppm);
+            WaitUntil(() => unit.NeedleValues.Length == 1);
+            Assert.Equal(RevBurnerProtocol.PpmToTimer(ppm), unit.NeedleValues[0]);
+
+            device.QueuePpm(1000);
+            WaitUntil(() => unit.NeedleValues.Length == 2);
+            Assert.Equal(new byte[] { 0x04, 0x1B, 0xA8 }, unit.Reports.Last().Skip(1).Take(3));
+
+            // A repeat is skipped; the relay queued after it shows the writer has passed it.
+            device.QueuePpm(1000);
+            device.QueueRelay(false);
+            WaitUntil(() => unit.RelayOn == false);
+            Assert.Equal(2, unit.NeedleValues.Length);
+        }
+
         [Theory]
         [InlineData(2, 2)]
         [InlineData(-1, -1)]
