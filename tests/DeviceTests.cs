@@ -101,14 +101,14 @@ namespace SimHubRevBurner.Tests
         }
 
         [Theory]
-        [InlineData(2, 2)]
-        [InlineData(-1, -1)]
-        public void OtherFirmwareConnectsButIsNeverWritten(int firmware, int reported)
+        [InlineData(2)]
+        [InlineData(-1)]
+        public void OtherFirmwareConnectsButIsNeverWritten(int firmware)
         {
             var unit = new RevBurnerStandIn("/dev/hidraw0", firmware);
             var device = Connect(unit);
 
-            Assert.Equal(reported, device.FirmwareVersion);
+            Assert.Equal(firmware, device.FirmwareVersion);
             Assert.False(device.FirmwareOk);
             var queries = unit.Reports.Length;
 
