@@ -34,10 +34,9 @@ namespace SimHubRevBurner
         public static ushort PpmToTimer(int ppm)
         {
             if (ppm <= 0) return 0;
-            var divisor = 360000000m / (ppm * TicksDivider);
+            var divisor = TicksPerMinute / (ppm * TicksDivider);
             if (divisor > 65534) return 1;
-            var timer = 65535m - divisor;
-            return (ushort)timer;
+            return (ushort)(65535m - divisor);
         }
 
         /// <summary>
@@ -47,13 +46,13 @@ namespace SimHubRevBurner
         public static int TimerToPpm(ushort timer)
         {
             if (timer == 0) return 0;
-            return (int)(360000000m / ((65535 - Math.Min(timer, (ushort)65534)) * TicksDivider));
+            return (int)(TicksPerMinute / ((65535 - Math.Min(timer, (ushort)65534)) * TicksDivider));
         }
 
         /// <summary>
         /// With integer truncation these come to 343 (timer 1) and 35433 (timer 64900).
         /// </summary>
         public static readonly int MinPpm = TimerToPpm(1);
-        public static readonly int MaxPpm = TimerToPpm(64900);
+        public static readonly int MaxPpm = TimerToPpm(MaxTimerValue);
     }
 }
