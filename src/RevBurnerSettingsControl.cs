@@ -110,7 +110,7 @@ namespace SimHubRevBurner
         private void Reset_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show("Replace the calibration with the default values?", "Rev Burner", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                plugin.ReplaceCalibration(8000, RevBurnerSettings.DefaultPoints());
+                plugin.ReplaceCalibration(RevBurnerSettings.DefaultMaxRpm, RevBurnerSettings.DefaultPoints());
         }
     }
 }
